@@ -159,7 +159,8 @@ public class VideoSerialPortThread : SerialPortThread
                 return;
             }
 
-            RMClientAssist.App.SendData(ProcessType.SerialPort, m_threadtype, buff);        //将串口数据发送给rmclient   SendData <串口类型,哪个串口， 开头位置,长度>
+            Array.Resize(ref buff, size);
+            RMClientAssist.App.SendData(ProcessType.SerialPort, m_threadtype, buff);        //将读到的size字节串口数据发送给rmclient   SendData <串口类型,哪个串口,数据>
             AppendToCache(buff, size);       //拷贝到缓冲区，从0开始读 size长度  buff[0]==m_cache[0]  buff[size] == [m_len+size]
             SearchPackage();        //在这个缓冲区查找头开始的数据包
         }

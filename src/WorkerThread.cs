@@ -25,6 +25,12 @@ public class WorkerThread
         m_loop.PostEvent(ev);
     }
 
+    //等待线程结束
+    public void Join()
+    {
+        m_thread.Join();
+    }
+
     //类似线程的主函数
     protected virtual void WorkerProc()
     {
