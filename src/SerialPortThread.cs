@@ -45,12 +45,22 @@ public abstract class SerialPortThread : WorkerThread
             m_isConnected = true;
             Debuger.Log(DebugLogEnum.GAMESERVICE, string.Format("{0}串口已打开:{1}", threadName, portName));
 
-            //Mono不触发DataReceived，由读取线程循环读取
+            //Mono不触发DataReceived，由读取线程循环读取；设备断开(挂断)后查询缓冲区失败，关闭串口
             Thread reader = new Thread(() =>
             {
-                while (m_curPort == port && port.IsOpen)
+                try
                 {
-                    OnDataReceive();
+                    while (m_curPort == port && port.IsOpen && port.BytesToRead >= 0)
+                    {
+                        OnDataReceive();
+                    }
+                }
+                catch (Exception)
+                {
+                }
+                if (m_curPort == port)
+                {
+                    ClosePort();
                 }
             });
             reader.IsBackground = true;

@@ -90,7 +90,7 @@ static void *watch(void *arg)
     int status = 0;
     waitpid(pid, &status, 0);
     running = 0;
-    log_line("ffmpeg ended, status %d", status);
+    log_line("ffmpeg ended, exit code %d", WIFEXITED(status) ? WEXITSTATUS(status) : 128 + WTERMSIG(status));
     if (!stopping && on_stop)
         on_stop();
     return arg;

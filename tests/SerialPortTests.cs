@@ -19,6 +19,15 @@ public class SerialPortTests : IDisposable
 
     public SerialPortTests()
     {
+        StartDevice();
+        thread = new VideoSerialPortThread(loop);
+        loop.PostEvent(new TimerTickEvent());
+        Assert.Equal(new byte[] { 1 }, client.NextPortMessage(ProtocolType.PortState));
+    }
+
+    //用socat建立一对伪终端，程序打开配置的一端，测试使用另一端
+    void StartDevice()
+    {
         File.Delete(ConfigurationManager.AppSettings["SerialPortName"]);
         File.Delete(DeviceEnd);
         socat = Process.Start("socat", string.Format("pty,raw,echo=0,link={0} pty,raw,echo=0,link={1}", ConfigurationManager.AppSettings["SerialPortName"], DeviceEnd));
@@ -27,9 +36,14 @@ public class SerialPortTests : IDisposable
             Thread.Sleep(100);
         }
         device = new FileStream(DeviceEnd, FileMode.Open, FileAccess.ReadWrite);
-        thread = new VideoSerialPortThread(loop);
+    }
+
+    //每秒检查一次串口，返回下一次上报的状态
+    byte NextPortState()
+    {
+        Thread.Sleep(1100);
         loop.PostEvent(new TimerTickEvent());
-        Assert.Equal(new byte[] { 1 }, client.NextPortMessage(ProtocolType.PortState));
+        return client.NextPortMessage(ProtocolType.PortState)[0];
     }
 
     public void Dispose()
@@ -100,5 +114,20 @@ public class SerialPortTests : IDisposable
         Assert.Equal(DataManager.CMD_ID_SEND_CUSTOM_DATA, header.cmd_set_id.Cmd_Id);
         Assert.Equal(new byte[] { 1, 2, 3 }, frame.Skip(11).Take(3));
         Assert.Equal(CRCCheck_VideoSerialPort.GetCRC16(frame, 14), BitConverter.ToUInt16(frame, 14));
+    }
+
+    [Fact]
+    public void PortReportsDownWhenDeviceGoesAndOpensAgainWhenItReturns()
+    {
+        device.Dispose();
+        socat.Kill();
+        socat.WaitForExit();
+        Assert.Equal(0, NextPortState());
+
+        StartDevice();
+        Assert.Equal(1, NextPortState());
+        device.Write(new byte[] { 7 }, 0, 1);
+        device.Flush();
+        Assert.Equal(new byte[] { 7 }, client.NextPortMessage(ProtocolType.PortData));
     }
 }
