@@ -30,9 +30,9 @@ public abstract class SerialPortThread : WorkerThread
     //串口未打开时按配置打开，并开始读取
     protected void OnCheckDeviceNodes()
     {
-        if (m_curPort != null && m_curPort.IsOpen)
+        SerialPort cur = m_curPort;      //读取线程可能同时关闭串口
+        if (cur != null && cur.IsOpen)
         {
-            m_isConnected = true;
             return;
         }
 
