@@ -71,9 +71,9 @@ public class EventLoop
                     SendEvent(ev);
                 }
             }
-            catch
+            catch (Exception ex)
             {
-
+                Debuger.Warning(DebugLogEnum.GAMESERVICE, "事件处理异常:" + ex);
             }
         }
     }

@@ -90,9 +90,9 @@ public partial class VideoRecordThread : WorkerThread   //录屏进程线程
                     m_loop.SendEvent(ev);
                 }
             }
-            catch
+            catch (Exception ex)
             {
-
+                Debuger.Warning(DebugLogEnum.GAMESERVICE, "录屏线程事件处理异常:" + ex);
             }
         }
 

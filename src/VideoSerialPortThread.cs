@@ -52,9 +52,9 @@ public class VideoSerialPortThread : SerialPortThread
                     m_loop.SendEvent(ev);
                 }
             }
-            catch
+            catch (Exception ex)
             {
-
+                Debuger.Warning(DebugLogEnum.GAMESERVICE, string.Format("{0}串口线程事件处理异常:{1}", threadName, ex));
             }
         }
 
@@ -161,8 +161,11 @@ public class VideoSerialPortThread : SerialPortThread
 
             Array.Resize(ref buff, size);
             RMClientAssist.App.SendData(ProcessType.SerialPort, m_threadtype, buff);        //将读到的size字节串口数据发送给rmclient   SendData <串口类型,哪个串口,数据>
-            AppendToCache(buff, size);       //拷贝到缓冲区，从0开始读 size长度  buff[0]==m_cache[0]  buff[size] == [m_len+size]
-            SearchPackage();        //在这个缓冲区查找头开始的数据包
+            lock (m_lockCache)
+            {
+                AppendToCache(buff, size);       //拷贝到缓冲区，从0开始读 size长度  buff[0]==m_cache[0]  buff[size] == [m_len+size]
+                SearchPackage();        //在这个缓冲区查找头开始的数据包
+            }
         }
         catch (Exception ex)
         {

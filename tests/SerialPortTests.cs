@@ -4,6 +4,7 @@ using System.Configuration;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Threading;
 using Xunit;
 
@@ -50,9 +51,9 @@ public class SerialPortTests : IDisposable
     {
         thread.ExitThreadAsync();
         thread.Join();
-        device.Dispose();
         socat.Kill();
         socat.WaitForExit();
+        device.Dispose();
         client.Dispose();
     }
 
@@ -93,6 +94,49 @@ public class SerialPortTests : IDisposable
         }
         Assert.Equal(new byte[] { 0xAA, 0xBB }, ((RedundancyUpLinkEvent)ev).data);
         Assert.Null(ThreadPool.RedundancyLoop.GetEvent());
+    }
+
+    [Fact]
+    public void RelayedDataWhileDeviceSendsLeavesPortOpen()
+    {
+        RMClientAssist.App.tc_version = 3;
+        byte[] frame = Frame(98, new byte[] { 0xAA }, 0);
+        //串口被关闭后设备端写满会阻塞，Dispose结束socat后解除
+        Thread writer = new Thread(() =>
+        {
+            try
+            {
+                for (int i = 0; i < 20000; i++)
+                {
+                    device.Write(frame, 0, frame.Length);
+                    device.Flush();
+                }
+            }
+            catch (IOException)
+            {
+            }
+        });
+        writer.IsBackground = true;
+        writer.Start();
+        for (int i = 0; i < 20000; i++)
+        {
+            thread.OnDataReceive(frame);
+        }
+        RMClientAssist.App.tc_version = 0;
+        Assert.True(writer.Join(5000));
+
+        Thread.Sleep(500);
+        while (ThreadPool.RedundancyLoop.GetEvent() != null)
+        {
+        }
+        IPEndPoint from = null;
+        while (client.udp.Available > 0)
+        {
+            client.udp.Receive(ref from);
+        }
+        device.Write(new byte[] { 7 }, 0, 1);
+        device.Flush();
+        Assert.Equal(new byte[] { 7 }, client.NextPortMessage(ProtocolType.PortData));
     }
 
     [Fact]
