@@ -111,12 +111,12 @@ public partial class VideoRecordThread : WorkerThread   //录屏进程线程
     void OnTimerTick(TimerTickEvent ev)
     {
         RMClientAssist.App.SendHeartBeat = 255;
-        CheckDeletaTime();
-        SendBeatHeartTimer();
+        CheckDeltaTime();
+        SendHeartBeatTimer();
 
         if (isRecording == 1)
         {
-            timecount = timecount + (int)deletatime;
+            timecount = timecount + (int)deltatime;
 
             if (recordingStartDelay > 0)
             {
@@ -136,7 +136,7 @@ public partial class VideoRecordThread : WorkerThread   //录屏进程线程
 
         if (videoclientonline)
         {
-            timer_count = timer_count + deletatime;
+            timer_count = timer_count + deltatime;
 
             if (timer_count > 4000)
             {
@@ -154,14 +154,14 @@ public partial class VideoRecordThread : WorkerThread   //录屏进程线程
         Debuger.Log(DebugLogEnum.GAMESERVICE, "收到DLL异常停止回调，标记录屏结束");
     }
 
-    private long deletatime;
+    private long deltatime;
     long m_last_tick;
 
     //记录间隔时间，用于计算定时器类
-    void CheckDeletaTime()
+    void CheckDeltaTime()
     {
         long currentTime = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-        deletatime = currentTime - m_last_tick;
+        deltatime = currentTime - m_last_tick;
         m_last_tick = currentTime;
     }
 
@@ -421,14 +421,14 @@ public partial class VideoRecordThread : WorkerThread   //录屏进程线程
     }
 
     //发送心跳包
-    void SendBeatHeartTimer()
+    void SendHeartBeatTimer()
     {
-        heartbeat_timer += deletatime;
+        heartbeat_timer += deltatime;
         if (heartbeat_timer > 200)
         {
             heartbeat_timer = 0;
             SendCommonHeartBeat();
-            SendBeatHeart();
+            SendHeartBeat();
         }
     }
 
@@ -448,7 +448,7 @@ public partial class VideoRecordThread : WorkerThread   //录屏进程线程
 
     }
 
-    void SendBeatHeart()
+    void SendHeartBeat()
     {
         S1_VideoRecordHeartBeatReq proto = new S1_VideoRecordHeartBeatReq((Byte)isRecording, timecount / 1000);
         byte[] protodata = proto.ToByteArray();
