@@ -279,8 +279,7 @@ public partial class VideoRecordThread : WorkerThread   //录屏进程线程
         isRecording = 1;    //标志开启录屏
         recordingStartDelay = 5;  //设置录屏启动延迟，初始化ffmpeg
         Debuger.Log(DebugLogEnum.GAMESERVICE, string.Format("开始录制视频，文件名为{0}", filename));       //录制主任务开始
-        var res = GetCurRecordVideoFile();
-        if (!res)
+        if (!GetCurRecordVideoFile())
         {
             Debuger.Log(DebugLogEnum.GAMESERVICE, "获取录屏路径失败，取消录屏");
             isRecording = 0;
@@ -288,7 +287,7 @@ public partial class VideoRecordThread : WorkerThread   //录屏进程线程
             return;
         }
 
-        bool res1 = false;
+        bool res;
         string filefullname = currentDirectory + filename + ".mkv";
 
         var (width, height) = ScreenResolution.GetPrimaryScreenPixelSize();
@@ -296,14 +295,14 @@ public partial class VideoRecordThread : WorkerThread   //录屏进程线程
         Debuger.Log(DebugLogEnum.GAMESERVICE, string.Format("filefullname，文件名为{0}", filefullname));
         if (isNvidia)
         {
-            res1 = RecorderDll.ffmpeg_writer_InitW(width, height, filefullname, 30, RecordEncoderType.h264_nvenc); //如果检测到英伟达显卡本身存在则使用GPU录屏
+            res = RecorderDll.ffmpeg_writer_InitW(width, height, filefullname, 30, RecordEncoderType.h264_nvenc); //如果检测到英伟达显卡本身存在则使用GPU录屏
         }
         else
         {
-            res1 = RecorderDll.ffmpeg_writer_InitW(width, height, filefullname, 30, RecordEncoderType.libx264); //其他情况则CPU录制
+            res = RecorderDll.ffmpeg_writer_InitW(width, height, filefullname, 30, RecordEncoderType.libx264); //其他情况则CPU录制
         }
 
-        if (!res1)
+        if (!res)
         {
             Debuger.Log(DebugLogEnum.GAMESERVICE, "ffmpeg_writer_InitW 失败，取消录屏");
             isRecording = 0;
@@ -311,8 +310,8 @@ public partial class VideoRecordThread : WorkerThread   //录屏进程线程
             return;
         }
 
-        res1 = RecorderDll.ffmpeg_writer_Start();
-        if (!res1)
+        res = RecorderDll.ffmpeg_writer_Start();
+        if (!res)
         {
             Debuger.Log(DebugLogEnum.GAMESERVICE, "ffmpeg_writer_Start 失败，取消录屏");
             isRecording = 0;
@@ -330,7 +329,6 @@ public partial class VideoRecordThread : WorkerThread   //录屏进程线程
             return false;
         }
         isRecording = 2; //结束录制中
-        bool res1 = false;
         try
         {
             RecorderDll.ffmpeg_writer_Stop();
@@ -346,7 +344,7 @@ public partial class VideoRecordThread : WorkerThread   //录屏进程线程
         recordingStartDelay = 0;
         Debuger.Log(DebugLogEnum.GAMESERVICE, "结束录屏");
 
-        return res1;
+        return false;
     }
 
     //检查录屏文件并准备目标文件夹
@@ -365,8 +363,7 @@ public partial class VideoRecordThread : WorkerThread   //录屏进程线程
             Directory.CreateDirectory(targetDirectory);
         }
 
-        string oldFilePath1 = curRecordVideoFile;
-        Debuger.Log(DebugLogEnum.GAMESERVICE, string.Format("文件名：{0}", oldFilePath1));
+        Debuger.Log(DebugLogEnum.GAMESERVICE, string.Format("文件名：{0}", curRecordVideoFile));
     }
 
     //移动操作
@@ -392,7 +389,7 @@ public partial class VideoRecordThread : WorkerThread   //录屏进程线程
     {
         final_filename = "X";
         StopRecord();
-        Debuger.Log(DebugLogEnum.GAMESERVICE, string.Format("marker thread exit"));
+        Debuger.Log(DebugLogEnum.GAMESERVICE, "marker thread exit");
     }
 
     //开启录屏请求
