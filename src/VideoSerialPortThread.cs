@@ -66,7 +66,7 @@ public class VideoSerialPortThread : SerialPortThread
     {
         if (ev.proto_id == DataManager.CMD_ID_SEND_CUSTOM_DATA)
         {
-            SendVideoProto(9, (UInt16)DataManager.CMD_ID_SEND_CUSTOM_DATA, 0, ev.proto, (UInt16)ev.proto.Length, 23, 3);//23(0x17) 云台接收器3
+            SendVideoProto(9, DataManager.CMD_ID_SEND_CUSTOM_DATA, 0, ev.proto, (UInt16)ev.proto.Length, 23, 3);//23(0x17) 云台接收器3
         }
     }
 
@@ -110,7 +110,7 @@ public class VideoSerialPortThread : SerialPortThread
 
         pheader.cmd_set_id = new BRIREREL_PRO_CMD_T();
         pheader.cmd_set_id.Cmd_Id = cmdid;
-        pheader.cmd_set_id.Cmd_Set = 0x09;
+        pheader.cmd_set_id.Cmd_Set = cmd_set;
         pheader.seqnum = seq;
 
         byte[] header_sof_data = ProtoManager.StructToBytes(pheader.sof);
@@ -121,7 +121,7 @@ public class VideoSerialPortThread : SerialPortThread
         if (data != null && sendlen > 0)
         {
             //内存拷贝
-            Array.Copy(data, 0, total_data, header_size, (int)(sendlen));
+            Array.Copy(data, 0, total_data, header_size, sendlen);
         }
 
         // Calculate total crc16.
@@ -153,7 +153,7 @@ public class VideoSerialPortThread : SerialPortThread
             }
 
             var buff = new byte[10000];         //10000字节缓冲区
-            int size = m_curPort.Read(buff, 0, 10000); //从串口中读取
+            int size = m_curPort.Read(buff, 0, buff.Length); //从串口中读取
             if (size == 0)
             {
                 return;
@@ -288,14 +288,14 @@ public class VideoSerialPortThread : SerialPortThread
             ushort crcResult = CRCCheck_VideoSerialPort.GetCRC16(m_cache, header.sof.v1.Length - 2);
 
 
-            if ((ushort)(crcResult & 0xFF) == m_cache[header.sof.v1.Length - 2] && (ushort)((crcResult >> 8) & 0xFF) == m_cache[header.sof.v1.Length - 1])
+            if ((crcResult & 0xFF) == m_cache[header.sof.v1.Length - 2] && ((crcResult >> 8) & 0xFF) == m_cache[header.sof.v1.Length - 1])
             {
                 byte[] byteArr = new byte[packSize - 13];
 
 
                 //选择合适的拷贝方式，保证要拷贝的数据都在m_cache 内存分配的地方
 
-                Array.Copy(m_cache, 11, byteArr, 0, packSize - 13);
+                Array.Copy(m_cache, headSize, byteArr, 0, packSize - 13);
 
                 int cmdid = header.cmd_set_id.Cmd_Id;
 
